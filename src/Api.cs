@@ -25,8 +25,9 @@ namespace DranoNia.InstallerPro
         /// <summary>
         /// Every API path is appended straight after this value, so it must keep its trailing
         /// slash.
+        /// DRANONIA_SITE, when set, points it at another server.
         /// </summary>
-        public readonly string Site = "https://www.dranonia.dk/";
+        public readonly string Site = Environment.GetEnvironmentVariable("DRANONIA_SITE") ?? "https://www.dranonia.dk/";
         readonly CookieContainer jar = new CookieContainer();
         /// <summary>
         /// Empty until a response carries a token; the header is left out until then.
