@@ -50,7 +50,7 @@ namespace DranoNia.Shared
                 string own = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Microsoft", "WindowsApps", "winget.exe");
                 if (File.Exists(own)) return own;
                 foreach (string d in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-                    try { if (d.Length > 0 && File.Exists(Path.Combine(d, "winget.exe"))) return Path.Combine(d, "winget.exe"); }
+                    try { string exe = d.Length > 0 ? Path.Combine(d, "winget.exe") : null; if (exe != null && File.Exists(exe)) return exe; }
                     catch (ArgumentException) { }
                 return null;
             }
