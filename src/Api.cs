@@ -58,7 +58,9 @@ namespace DranoNia.InstallerPro
             {
                 byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
                 r.ContentType = "application/json"; r.ContentLength = data.Length;
-                using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length);
+                // Offline, opening the request stream already fails, and that counts as offline too.
+                try { using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length); }
+                catch (WebException ex) { throw new ApiException(0, "offline", "Ingen forbindelse til dranonia.dk (" + ex.Message + ")"); }
             }
             HttpWebResponse w;
             try { w = (HttpWebResponse)r.GetResponse(); }

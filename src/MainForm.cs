@@ -719,8 +719,8 @@ namespace DranoNia.InstallerPro
                 }));
             }), () =>
             {
-                // This assumes RunAll returned an array. If it threw, Bg logged it and res is
-                // still null here.
+                // If RunAll threw, Bg logged it and res is still null here.
+                if (res == null) { SetBusy(false, null); Status("Kørslen fejlede (se log)."); return; }
                 int failed = res.Count(o => o == Outcome.Failed);
                 int reboot = res.Count(o => o == Outcome.Reboot);
                 SetBusy(false, null);

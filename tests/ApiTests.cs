@@ -69,6 +69,9 @@ namespace DranoNia.InstallerPro.Tests
             Assert.Equal(0, ex.Status);
             Assert.Equal("offline", ex.Error);
             Assert.True(Api.HasToken && s.LicenseValidOffline());
+            // logging out offline still removes the token and the licence here
+            new Api().Logout(s);
+            Assert.False(Api.HasToken || s.LicenseValidOffline());
         }
 
         [Fact]
