@@ -54,16 +54,18 @@ namespace DranoNia.InstallerPro
             // and MFA must run on the same Api object.
             if (csrf.Length > 0) r.Headers["X-CSRF-Token"] = csrf;
             if (token != null) r.Headers["X-CC-Token"] = token;
-            if (body != null)
-            {
-                byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
-                r.ContentType = "application/json"; r.ContentLength = data.Length;
-                // Offline, opening the request stream already fails, and that counts as offline too.
-                try { using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length); }
-                catch (WebException ex) { throw new ApiException(0, "offline", "Ingen forbindelse til dranonia.dk (" + ex.Message + ")"); }
-            }
             HttpWebResponse w;
-            try { w = (HttpWebResponse)r.GetResponse(); }
+            try
+            {
+                // Offline, opening the request stream for a body is what fails, so it is sent here.
+                if (body != null)
+                {
+                    byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
+                    r.ContentType = "application/json"; r.ContentLength = data.Length;
+                    using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length);
+                }
+                w = (HttpWebResponse)r.GetResponse();
+            }
             catch (WebException ex)
             {   // 4xx/5xx kommer som WebException med response
                 // Error statuses still have their JSON body read below. Only a failure with no
