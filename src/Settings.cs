@@ -20,7 +20,7 @@ namespace DranoNia.InstallerPro
         public static readonly string Dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             @"DranoNia\Installer Pro");
-        static string File_ { get { return Path.Combine(Dir, "settings.json"); } }
+        static string FilePath { get { return Path.Combine(Dir, "settings.json"); } }
 
         // App-ids der altid ignoreres
         public List<string> IgnoreIds = new List<string>();
@@ -39,11 +39,11 @@ namespace DranoNia.InstallerPro
         {
             try
             {
-                if (File.Exists(File_))
+                if (File.Exists(FilePath))
                 {
                     // An unreadable or broken file falls through to the catch below and yields
                     // default settings instead of stopping startup.
-                    Settings s = new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(File_, Encoding.UTF8));
+                    Settings s = new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(FilePath, Encoding.UTF8));
                     // A JSON file that lacks or nulls a list leaves the field null; it is replaced
                     // here so callers never null-check it.
                     if (s != null) { if (s.IgnoreIds == null) s.IgnoreIds = new List<string>();
@@ -59,13 +59,13 @@ namespace DranoNia.InstallerPro
         public void Save()
         {
             Directory.CreateDirectory(Dir);
-            string tmp = File_ + ".tmp";
+            string tmp = FilePath + ".tmp";
             // UTF-8 without a BOM, so the file starts straight with the JSON text.
             File.WriteAllText(tmp, new JavaScriptSerializer().Serialize(this), new UTF8Encoding(false));
             // File.Move on this framework fails if the target exists, so the old file is removed
             // first. Between the delete and the move only the .tmp copy holds the settings.
-            if (File.Exists(File_)) File.Delete(File_);
-            File.Move(tmp, File_);
+            if (File.Exists(FilePath)) File.Delete(FilePath);
+            File.Move(tmp, FilePath);
         }
 
         public bool Ignored(Pkg p)
