@@ -237,17 +237,17 @@ namespace DranoNia.InstallerPro
         {
             // Only the file name is used, so the cache is flat. Two icons with the same name in
             // different folders share one cached file.
-            string file = System.IO.Path.GetFileName(path);
-            string local = System.IO.Path.Combine(Settings.Dir, "icons", file);
+            string file = Path.GetFileName(path);
+            string local = Path.Combine(Settings.Dir, "icons", file);
             // A cached file is always used and never refreshed.
-            if (System.IO.File.Exists(local)) return System.IO.File.ReadAllBytes(local);
-            using (System.Net.WebClient wc = new System.Net.WebClient())
+            if (File.Exists(local)) return File.ReadAllBytes(local);
+            using (WebClient wc = new WebClient())
             {
-                wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "DranoNia-InstallerPro/1.0.2";
+                wc.Headers[HttpRequestHeader.UserAgent] = "DranoNia-InstallerPro/1.0.2";
                 // Unlike Call, errors here come as WebException, not ApiException.
                 byte[] data = wc.DownloadData(Site + path);
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(local));
-                System.IO.File.WriteAllBytes(local, data);
+                Directory.CreateDirectory(Path.GetDirectoryName(local));
+                File.WriteAllBytes(local, data);
                 return data;
             }
         }
