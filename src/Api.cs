@@ -205,16 +205,16 @@ namespace DranoNia.InstallerPro
         {
             Dictionary<string, object> j = Call("api/installer.php?action=catalog", "GET", null, null);
             List<KeyValuePair<string, List<CatalogItem>>> cats = new List<KeyValuePair<string, List<CatalogItem>>>();
-            ArrayList arr = j.ContainsKey("categories") ? j["categories"] as ArrayList : null;
-            if (arr == null) return cats;
-            foreach (object o in arr)
+            ArrayList catArr = j.ContainsKey("categories") ? j["categories"] as ArrayList : null;
+            if (catArr == null) return cats;
+            foreach (object o in catArr)
             {
                 Dictionary<string, object> c = o as Dictionary<string, object>;
                 if (c == null) continue;
                 List<CatalogItem> items = new List<CatalogItem>();
-                ArrayList arr2 = c.ContainsKey("items") ? c["items"] as ArrayList : null;
-                if (arr2 != null)
-                    foreach (object it in arr2)
+                ArrayList itemArr = c.ContainsKey("items") ? c["items"] as ArrayList : null;
+                if (itemArr != null)
+                    foreach (object it in itemArr)
                     {
                         Dictionary<string, object> d = it as Dictionary<string, object>;
                         string key = Str(d, "key");
