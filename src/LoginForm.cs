@@ -13,7 +13,7 @@ namespace DranoNia.InstallerPro
     {
         readonly Api api;
         readonly TextBox email, password, code;
-        readonly Label codeLab, err;
+        readonly Label codeLabel, err;
         readonly Button ok;
         /// <summary>
         /// False for the password step. It becomes true only after the server asks for a code, and
@@ -34,11 +34,11 @@ namespace DranoNia.InstallerPro
 
             Label head = new Label { Text = "Log ind med din DranoNia-konto", Font = new Font("Segoe UI Semibold", 12f), AutoSize = true, Location = new Point(18, 16) };
             Label sub = new Label { Text = "Pro kræver en licens til Installer & Updater Pro. Uden licens kan du stadig scanne pc'en.", Location = new Point(20, 46), Size = new Size(360, 36), ForeColor = SystemColors.GrayText };
-            Label l1 = new Label { Text = "E-mail", Location = new Point(20, 88), AutoSize = true };
+            Label emailLabel = new Label { Text = "E-mail", Location = new Point(20, 88), AutoSize = true };
             email = new TextBox { Location = new Point(20, 108), Size = new Size(360, 26), Text = lastEmail ?? "" };
-            Label l2 = new Label { Text = "Adgangskode", Location = new Point(20, 142), AutoSize = true };
+            Label passwordLabel = new Label { Text = "Adgangskode", Location = new Point(20, 142), AutoSize = true };
             password = new TextBox { Location = new Point(20, 162), Size = new Size(360, 26), UseSystemPasswordChar = true };
-            codeLab = new Label { Text = "Kode fra din authenticator-app (6 cifre) eller en gendannelseskode", Location = new Point(20, 196), Size = new Size(360, 20), Visible = false };
+            codeLabel = new Label { Text = "Kode fra din authenticator-app (6 cifre) eller en gendannelseskode", Location = new Point(20, 196), Size = new Size(360, 20), Visible = false };
             code = new TextBox { Location = new Point(20, 218), Size = new Size(160, 26), Visible = false, MaxLength = 20 };
             err = new Label { Location = new Point(20, 250), Size = new Size(360, 36), ForeColor = Color.Firebrick };
             LinkLabel reg = new LinkLabel { Text = "Opret gratis konto", AutoSize = true, Location = new Point(20, 294) };
@@ -47,12 +47,12 @@ namespace DranoNia.InstallerPro
             Button cancel = new Button { Text = "Annullér", DialogResult = DialogResult.Cancel, Location = new Point(292, 288), Size = new Size(88, 30) };
             ok.Click += delegate { Submit(); };
             AcceptButton = ok; CancelButton = cancel;
-            Controls.AddRange(new Control[] { head, sub, l1, email, l2, password, codeLab, code, err, reg, ok, cancel });
+            Controls.AddRange(new Control[] { head, sub, emailLabel, email, passwordLabel, password, codeLabel, code, err, reg, ok, cancel });
             // Runs after all controls are added, so that it can reach every one of them.
             MainForm.NoMnemonic(this);
 
             // With a remembered e-mail, focus goes straight to the password field.
-            Shown += delegate { (email.Text.Length > 0 ? (Control)password : email).Focus(); };
+            Shown += delegate { (email.Text.Length > 0 ? password : email).Focus(); };
         }
 
         void Submit()
@@ -91,7 +91,7 @@ namespace DranoNia.InstallerPro
                         // The e-mail and password are locked once the code step starts, because
                         // the code belongs to the session that has already been logged in.
                         email.Enabled = password.Enabled = false;
-                        codeLab.Visible = code.Visible = true;
+                        codeLabel.Visible = code.Visible = true;
                         code.Focus();
                         return;
                     }
