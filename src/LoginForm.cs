@@ -78,7 +78,6 @@ namespace DranoNia.InstallerPro
                     // session out.
                     if (!needMfa) api.CreateToken();
                 }
-                catch (ApiException ex) { error = ex.Message; }
                 catch (Exception ex) { error = ex.Message; }
                 // Control changes must go back to the UI thread.
                 BeginInvoke((Action)delegate
