@@ -516,16 +516,16 @@ namespace DranoNia.InstallerPro
             Fill();
         }
 
-        private ListViewItem Row(Pkg p, string name, string a, string b, string st)
+        private ListViewItem Row(Pkg p, string name, string installed, string available, string state)
         {
-            return new ListViewItem(new[] { name, a, b, st }, ImageKey(p.Id, p.Name)) { Tag = p };
+            return new ListViewItem(new[] { name, installed, available, state }, ImageKey(p.Id, p.Name)) { Tag = p };
         }
 
         /// Brandets eget ikon, ellers en farvet bogstav-brik.
         private string ImageKey(string id, string name)
         {
-            string ck;
-            if (iconById.TryGetValue(id, out ck) && images.Images.ContainsKey(ck)) return ck;
+            string icon;
+            if (iconById.TryGetValue(id, out icon) && images.Images.ContainsKey(icon)) return icon;
             // Keyed by first letter plus hue, so tiles are shared between names that give the same
             // letter and colour, such as two names with the same initial and hash.
             string key = "L:" + (name.Trim().Length > 0 ? name.Trim().Substring(0, 1).ToUpperInvariant() : "?") + Hue(name);
