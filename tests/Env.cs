@@ -51,7 +51,6 @@ namespace DranoNia.InstallerPro.Tests
         {
             int port = Env.FreePort();
             Site = "http://127.0.0.1:" + port + "/";
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Env.Data);
             p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Env.Stubs, "webapi.py") + "\" " + port) { UseShellExecute = false, RedirectStandardError = true });
             p.ErrorDataReceived += (o, e) => { };
             p.BeginErrorReadLine();
